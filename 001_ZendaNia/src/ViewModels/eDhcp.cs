@@ -1,0 +1,14 @@
+using TelraRa.Models;
+using TelraRa.Transport;
+using TelraRa.ViewModels;
+using System.Net.NetworkInformation;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ZendaNia.ViewModels
+{
+    /// <summary>
+    /// Whether the device takes its address automatically or uses fixed settings.
+    /// </summary>
+    public enum eDhcp { Enabled, Disabled }
+}
