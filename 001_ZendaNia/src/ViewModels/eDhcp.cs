@@ -1,6 +1,4 @@
-using TelraRa.Models;
 using TelraRa.Transport;
-using TelraRa.ViewModels;
 using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;
