@@ -90,5 +90,23 @@ namespace ZendaNia.ResourceDictionaries
             }
         }
         #endregion
+
+        #region Group Highlight
+        /// <summary>
+        /// Hovering a channel highlights it; MainViewModel copies HighlightedGroup to the rest of its
+        /// group.
+        /// </summary>
+        private void Odometer_OnMouseEnter(object sender, MouseEventArgs e)
+        {
+            if (sender is FrameworkElement element && element.DataContext is Odometer odometer)
+                odometer.HighlightGroupTrue();
+        }
+
+        private void Odometer_OnMouseLeave(object sender, MouseEventArgs e)
+        {
+            if (sender is FrameworkElement element && element.DataContext is Odometer odometer)
+                odometer.HighlightGroupFalse();
+        }
+        #endregion
     }
 }
