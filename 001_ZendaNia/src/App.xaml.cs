@@ -19,6 +19,12 @@ namespace ZendaNia
     {
         public string Version = GetAppVersion();
 
+        /// <summary>
+        /// The one folder the log files are written to and attached to support requests from.
+        /// </summary>
+        public static readonly string LogDirectory =
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZendaNia\\Logs");
+
         private static string GetAppVersion()
         {
             var ver = Assembly.GetExecutingAssembly().GetName().Version;
@@ -53,7 +59,7 @@ namespace ZendaNia
 
             if (Settings.Default.UseLogger)
             {
-                var localAppDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZendaNia\\Logs");
+                var localAppDataDir = LogDirectory;
                 const string filename = "logfile.txt";
                 var logPathFilename = Path.Combine(localAppDataDir, filename);
 

@@ -966,8 +966,11 @@ namespace ZendaNia.ViewModels
                     Log.CloseAndFlush();
                 }
 
-                var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                var logFilePaths = Directory.GetFiles(baseDirectory, "logfile*.txt", SearchOption.TopDirectoryOnly);
+                var baseDirectory = App.LogDirectory;
+                // The folder exists only once the logger has written to it.
+                var logFilePaths = Directory.Exists(baseDirectory)
+                    ? Directory.GetFiles(baseDirectory, "logfile*.txt", SearchOption.TopDirectoryOnly)
+                    : new string[0];
                 // An empty result means there is nothing to attach, and the caller then sends a
                 // form without a file.
                 if (logFilePaths.Length == 0)
@@ -1005,7 +1008,7 @@ namespace ZendaNia.ViewModels
 
                     Log.Logger = new LoggerConfiguration()
                         .MinimumLevel.ControlledBy(levelSwitch)
-                        .WriteTo.File("logfile.txt",
+                        .WriteTo.File(Path.Combine(App.LogDirectory, "logfile.txt"),
                             restrictedToMinimumLevel: LogEventLevel.Verbose,
                             outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                             fileSizeLimitBytes: 10485760,
