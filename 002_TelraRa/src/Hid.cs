@@ -57,8 +57,8 @@ namespace TelraRa
             public uint DbccDevicetype;
             public uint DbccReserved;
             public Guid DbccClassguid;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 255)]
-            public string DbccName;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 255)]
+            public char[] DbccName;
         }
         #endregion
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Text;
 using AttenuatorDevice;
 using TelraRa;
 using Xunit;
@@ -187,6 +188,32 @@ namespace TelraRa.Tests
         public void RefusedCommandIsAnError()
         {
             Assert.Throws<IOException>(() => Lib.SetAttenuation(25, 1));
+        }
+
+        [Fact]
+        public void DeviceBroadcastGivesTheWholePathAsMainWindowDecodesIt()
+        {
+            // MainWindow marshals the filter with no name before registering.
+            var filter = new Hid.DevBroadcastDeviceInterface { DbccDevicetype = 5, DbccClassguid = Hid.InterfaceClassGuid };
+            var size = Marshal.SizeOf(filter);
+            var broadcast = Marshal.AllocHGlobal(size);
+            try
+            {
+                Marshal.StructureToPtr(filter, broadcast, false);
+                // Windows writes the name in UTF-16 after the 28-byte header and class GUID.
+                var name = Encoding.Unicode.GetBytes(_first.Path + "\0");
+                Marshal.Copy(name, 0, broadcast + 28, name.Length);
+
+                var devInter = (Hid.DevBroadcastDeviceInterface)Marshal.PtrToStructure(broadcast, typeof(Hid.DevBroadcastDeviceInterface));
+                var devPathEncoded = Encoding.Unicode.GetString(Encoding.Default.GetBytes(devInter.DbccName)).ToLower();
+                devPathEncoded = devPathEncoded.Remove(devPathEncoded.IndexOf('\0'));
+
+                Assert.Equal(Lib.GetDevicePath(0), devPathEncoded);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(broadcast);
+            }
         }
     }
 }
