@@ -85,6 +85,8 @@ namespace ZendaNia
             // Flag 0 delivers notifications as WM_DEVICECHANGE messages to this window, where the
             // hook below receives them.
             Hid.RegisterDeviceNotification(source.Handle, deviceNotificationHandle, 0);
+            // The filter is read only during registration, so its buffer is freed at once.
+            Marshal.FreeHGlobal(deviceNotificationHandle);
 
             source.AddHook(HwndHandler);
         }

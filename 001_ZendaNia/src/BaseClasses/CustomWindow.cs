@@ -137,8 +137,6 @@ namespace ZendaNia.BaseClasses
                     var mousexPosition = e.GetPosition(this).X;
                     var mouseyPosition = e.GetPosition(this).Y;
 
-                    // initialMouseClickPoint is in screen coordinates while currentPoint is
-                    // window-relative, so this 10-unit threshold compares mixed spaces.
                     if ((initialMouseClickPoint - currentPoint).Length > 10)
                     {
                         Point wpfPoint = this.PointToScreen(currentPoint);
@@ -192,7 +190,7 @@ namespace ZendaNia.BaseClasses
             {
                 // Records the press point only when maximised, because only the maximised drag
                 // path reads it.
-                initialMouseClickPoint = this.PointToScreen(e.MouseDevice.GetPosition(this));
+                initialMouseClickPoint = e.MouseDevice.GetPosition(this);
             }
 
             // A double click on the move area toggles between maximised and normal, the same as

@@ -90,15 +90,15 @@ namespace ZendaNia.BaseClasses
             set
             {
                 _startValue = value;
-                // IsStartAndStopSwaped is true when the new start is at or below StopValue and
-                // false when it is above.
+                // IsStartAndStopSwaped is true when the new start is above StopValue and false
+                // when it is at or below it.
                 if (value > StopValue)
                 {
-                    IsStartAndStopSwaped = false;
+                    IsStartAndStopSwaped = true;
                 }
                 else
                 {
-                    IsStartAndStopSwaped = true;
+                    IsStartAndStopSwaped = false;
                 }
                 // Raises Attenuation up to the new start when it is below it, which goes through
                 // the clamp setter.
@@ -124,16 +124,17 @@ namespace ZendaNia.BaseClasses
             {
                 _stopValue = value;
 
-                // The same rule as in StartValue: true when StartValue is at or below the new stop
-                // value.
+                // The same rule as in StartValue: true when StartValue is above the new stop value.
                 if (value < StartValue)
-                {
-                    IsStartAndStopSwaped = false;
-                }
-                else
                 {
                     IsStartAndStopSwaped = true;
                 }
+                else
+                {
+                    IsStartAndStopSwaped = false;
+                }
+                // Goes through the clamp setter again, so Attenuation stays within the new range.
+                Attenuation = _attenuation;
                 OnPropertyChanged();
                 OnPropertyChanged("Minimum");
                 OnPropertyChanged("Maximum");

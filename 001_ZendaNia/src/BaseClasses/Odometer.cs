@@ -216,11 +216,11 @@ namespace ZendaNia.BaseClasses
             {
                 if (IsAttenuationUpdateEnabled)
                 {
+                    var notifyOnUpdate = NotifyOnUpdate;
                     NotifyOnUpdate = false;
                     AttenuationInput = value;
-                    // Leaves NotifyOnUpdate true afterwards, even if it was false before, so Init
-                    // sets it false again only after these writes have run.
-                    NotifyOnUpdate = true;
+                    // Restores the caller's NotifyOnUpdate, so Init's later writes stay internal.
+                    NotifyOnUpdate = notifyOnUpdate;
                 }
             }
         }

@@ -276,9 +276,10 @@ namespace ZendaNia.ViewModels
       _taskCancellation.Cancel();
       _taskCancellation = new CancellationTokenSource();
 
-      // The lambda reads the field when the task starts, not now, so a RunHandover that replaces
-      // the source in between can hand this task the newer token.
-      Task.Run(() => { RunRepeatedly(_taskCancellation.Token); });
+      // The token is taken now, so a RunHandover that replaces the source before this task starts
+      // cannot hand it the newer token.
+      var cancellationToken = _taskCancellation.Token;
+      Task.Run(() => { RunRepeatedly(cancellationToken); });
       Task.Run(() => UpdateGui());
     }
 
@@ -325,9 +326,12 @@ namespace ZendaNia.ViewModels
       }
 
       // Cleared here too, so natural completion and cancellation leave the buttons in the same
-      // state as a stop.
-      IsHandoverRunning = false;
-      IsHandoverPaused = false;
+      // state as a stop; a cancelled task leaves them to a run that has started since.
+      if (!cancellationToken.IsCancellationRequested || !IsHandoverRunning)
+      {
+        IsHandoverRunning = false;
+        IsHandoverPaused = false;
+      }
 
       Log.Debug($"[{MethodName(GetType().Name, nameof(RunRepeatedly))}] Handover Finished => " +
                 $"Total runs: {CurrentRunNumber} | Total time: {WorkTime(taskStart)} ms");

@@ -843,12 +843,7 @@ namespace ZendaNia.ViewModels
                 Log.Debug($@"[{MethodName(GetType().Name)}] Entering Bootloader Mode...");
                 // Runs off the UI thread under the device lock because the switch to bootloader
                 // mode talks to the device.
-                Task.Run(() =>
-                {
-                    _waitGetAttenuationsCompleted.WaitOne();
-                    Hid.ActivateBootloader();
-                    _waitGetAttenuationsCompleted.Set();
-                });
+                UpdateAction("Activate Bootloader", Hid.ActivateBootloader);
             }
         }
 
@@ -943,12 +938,14 @@ namespace ZendaNia.ViewModels
 
             memStream.Close();
 
-            var response = request.GetResponse();
-            var responseStream = response.GetResponseStream();
-            if (responseStream != null)
+            using (var response = request.GetResponse())
             {
-                var streamReader = new StreamReader(responseStream);
-                return streamReader.ReadToEnd();
+                var responseStream = response.GetResponseStream();
+                if (responseStream != null)
+                {
+                    var streamReader = new StreamReader(responseStream);
+                    return streamReader.ReadToEnd();
+                }
             }
             throw new InvalidOperationException();
         }
@@ -1200,11 +1197,8 @@ namespace ZendaNia.ViewModels
                     {
                         Log.Debug($@"[{MethodName(GetType().Name)}] Preparing selected device");
                         IsAnyDevicePresent = true;
-                        // Both events are replaced on every device switch, so a worker still
-                        // holding the old lock cannot block access to the new device; the old
-                        // polling loop keeps its own copy of neither and only sees the new
-                        // instances.
-                        _waitGetAttenuationsCompleted = new AutoResetEvent(true);
+                        // The pause event is replaced on every device switch; the device lock is
+                        // kept, so a worker holding or awaiting it still excludes the others.
                         _pauseBetweenGetAttenuations = new AutoResetEvent(false);
                         Hid.SetActiveDevice(selectedDevice);
 
@@ -1245,10 +1239,10 @@ namespace ZendaNia.ViewModels
                     // A fresh source is created after the previous loop was cancelled at the top
                     // of this method, so exactly one polling loop runs for the current device.
                     _taskCancellation = new CancellationTokenSource();
-                    // Network settings are read once before polling starts; the continuation reads
-                    // _taskCancellation.Token when it runs, which is the source created just above
-                    // unless another switch replaced it first.
-                    Task.Run(UpdateNetwork).ContinueWith(t => UpdateValues(_taskCancellation.Token));
+                    // Network settings are read once before polling starts; the token is taken now,
+                    // so a later switch cancels this loop rather than handing it its own token.
+                    var cancellationToken = _taskCancellation.Token;
+                    Task.Run(UpdateNetwork).ContinueWith(t => UpdateValues(cancellationToken));
                 }
                 catch (Exception e)
                 {
@@ -1522,8 +1516,15 @@ namespace ZendaNia.ViewModels
                     {
                         // Get attenuations from Device
                         _waitGetAttenuationsCompleted.WaitOne();
-                        var attenuations = Hid.GetAttenuations(device.DeviceInfo);
-                        _waitGetAttenuationsCompleted.Set();
+                        double[] attenuations;
+                        try
+                        {
+                            attenuations = Hid.GetAttenuations(device.DeviceInfo);
+                        }
+                        finally
+                        {
+                            _waitGetAttenuationsCompleted.Set();
+                        }
                         Log.Verbose($@"[{MethodName(GetType().Name)}] [Multi Atten Tab] Update attenuations from device {device.DeviceInfo.Serial}, result: {string.Join(", ", device.DeviceInfo.Attenuations)}");
                         for (var ch = 0; ch < attenuations.Length; ch++)
                         {
@@ -1536,9 +1537,6 @@ namespace ZendaNia.ViewModels
             }
             catch (Exception e)
             {
-                // Releases the lock if reading a device threw while it was held; if the failure
-                // came after Set this releases it once more, which AutoResetEvent tolerates.
-                _waitGetAttenuationsCompleted.Set();
                 Log.Error($@"[{MethodName(GetType().Name)}] [Multi Atten Tab] Error updating values from device");
                 Log.Error($@"[{MethodName(GetType().Name)}] Exception: {e.Message}, inner exception: {e.InnerException?.Message}");
             }
