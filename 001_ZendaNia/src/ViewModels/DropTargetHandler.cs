@@ -30,11 +30,11 @@ namespace ZendaNia.ViewModels
         {
             // A drop within the same collection leaves it unchanged.
             if (dropInfo.TargetCollection == dropInfo.DragInfo.SourceCollection) return;
-            var file = dropInfo.Data as GroupSettingsChannel;
+            var channel = dropInfo.Data as GroupSettingsChannel;
             // Add comes before Remove, so the channel is never absent from both lists; a non-list
             // collection is skipped by the null check.
-            TypeUtilities.TryGetList(dropInfo.TargetCollection)?.Add(file);
-            TypeUtilities.TryGetList(dropInfo.DragInfo.SourceCollection)?.Remove(file);
+            TypeUtilities.TryGetList(dropInfo.TargetCollection)?.Add(channel);
+            TypeUtilities.TryGetList(dropInfo.DragInfo.SourceCollection)?.Remove(channel);
         }
     }
 }

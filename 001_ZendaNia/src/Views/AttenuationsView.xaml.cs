@@ -62,11 +62,11 @@ public partial class AttenuationsView : UserControl
         // null leaves the odometers and groups unchanged.
         if (settingsSaved == true)
         {
-            int[] array = groupsViewModel.GetGroupsArray();
+            int[] groups = groupsViewModel.GetGroupsArray();
 
             // CreateOdometers and SetGroups receive the same array, taken once from the dialog.
-            MainViewModel.CreateOdometers(array, groupsViewModel.ChannelNames);
-            MainViewModel.SetGroups(array);
+            MainViewModel.CreateOdometers(groups, groupsViewModel.ChannelNames);
+            MainViewModel.SetGroups(groups);
         }
 
         Log.Debug(
