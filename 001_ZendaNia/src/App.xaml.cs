@@ -59,9 +59,8 @@ namespace ZendaNia
 
             if (Settings.Default.UseLogger)
             {
-                var localAppDataDir = LogDirectory;
                 const string filename = "logfile.txt";
-                var logPathFilename = Path.Combine(localAppDataDir, filename);
+                var logPathFilename = Path.Combine(LogDirectory, filename);
 
                 // The initializer replaces the Information level at once, so the effective minimum
                 // is Verbose or Debug.

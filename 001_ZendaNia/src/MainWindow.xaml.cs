@@ -79,14 +79,13 @@ namespace ZendaNia
             // Type 5 together with this class GUID limits notifications to HID device interfaces.
             devBroadcastDeviceInterface.DbccClassguid = Hid.InterfaceClassGuid;
 
-            var deviceNotificationHandle = IntPtr.Zero;
-            deviceNotificationHandle = Marshal.AllocHGlobal(Marshal.SizeOf(devBroadcastDeviceInterface));
-            Marshal.StructureToPtr(devBroadcastDeviceInterface, deviceNotificationHandle, false);
+            var notificationFilter = Marshal.AllocHGlobal(Marshal.SizeOf(devBroadcastDeviceInterface));
+            Marshal.StructureToPtr(devBroadcastDeviceInterface, notificationFilter, false);
             // Flag 0 delivers notifications as WM_DEVICECHANGE messages to this window, where the
             // hook below receives them.
-            Hid.RegisterDeviceNotification(source.Handle, deviceNotificationHandle, 0);
+            Hid.RegisterDeviceNotification(source.Handle, notificationFilter, 0);
             // The filter is read only during registration, so its buffer is freed at once.
-            Marshal.FreeHGlobal(deviceNotificationHandle);
+            Marshal.FreeHGlobal(notificationFilter);
 
             source.AddHook(HwndHandler);
         }
@@ -103,7 +102,7 @@ namespace ZendaNia
                     // The header is read first because only device-interface broadcasts (type 5)
                     // carry the larger structure read next.
                     var hdr = (DevBroadcastHdr)Marshal.PtrToStructure(lparam, typeof(DevBroadcastHdr));
-                    if ((int)hdr.DbchDevicetype == 5) // handle only HID devices - DEVICE_TYPE == DeviceInterface 
+                    if (hdr.DbchDevicetype == 5) // handle only HID devices - DEVICE_TYPE == DeviceInterface 
                     {
                         var devInter = (DevBroadcastDeviceInterface)Marshal.PtrToStructure(lparam, typeof(DevBroadcastDeviceInterface));
                         // The name's bytes under the system ANSI code page are decoded again as

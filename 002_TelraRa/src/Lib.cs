@@ -35,7 +35,7 @@ namespace TelraRa
             // throws.
             for (int i = 0; i < _chcount; i++)
             {
-                result[i] = (float)atts[i] / (float)_divider;
+                result[i] = (float)atts[i] / _divider;
             }
             arrayRef = result;
             return (int)_chcount;

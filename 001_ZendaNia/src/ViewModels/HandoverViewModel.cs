@@ -193,7 +193,6 @@ namespace ZendaNia.ViewModels
       }
       // A new double array is already all zeros, so every channel is sent 0.
       double[] attenuations = new double[MainViewModel.Odometers.Count];
-      Array.Clear(attenuations, 0, attenuations.Length);
 
       // Runs off the UI thread because SetHidAttenuations can block on the shared device event.
       Task.Run(() => { SetHidAttenuations(attenuations); });
@@ -370,7 +369,7 @@ namespace ZendaNia.ViewModels
 
           Log.Verbose($"[{MethodName(GetType().Name, nameof(MakeManualSingleStep))}] " +
                        $"Manual Handover Step Completed => Spent time: {WorkTime(taskStart)} ms, " +
-                       $"Task #{Task.CurrentId.ToString()} on Thread #{Thread.CurrentThread.ManagedThreadId}");
+                       $"Task #{Task.CurrentId} on Thread #{Thread.CurrentThread.ManagedThreadId}");
 
 
           // Manual step pause to allow RS232 data request

@@ -1218,7 +1218,7 @@ namespace ZendaNia.ViewModels
                         FrequencyRange = Hid.GetOptimizeFrequencyRange();
                         // The device reports -1 when it has no frequency optimization, so -1
                         // disables the option.
-                        AllowFrequencyOptimization = FrequencyRange == -1 ? false : true;
+                        AllowFrequencyOptimization = FrequencyRange != -1;
 
                         // Some device do not support groups, so use default group numbers from 1 to channels count
                         var groups = Hid.GetGroups();
